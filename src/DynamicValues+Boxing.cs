@@ -11,6 +11,12 @@ public partial class DynamicValues
 
 		private nuint nativeValue;
 
+		public Boxing(nuint value)
+		{
+			nativeValue = value;
+			inner = FromNativeValue(value);
+		}
+
 		public override bool ToBoolean()
 		{
 			// Tests nativeValue directly rather than going through inner.
@@ -136,6 +142,13 @@ public partial class DynamicValues
 
 		private int sortKey;
 
+		public ChannelCommand(int sortKey, int count)
+		{
+			this.sortKey = sortKey;
+			this.count = count;
+			entries = new List<ExceptionClauseTable>();
+		}
+
 		public int GetCount()
 		{
 			return count;
@@ -182,6 +195,12 @@ public partial class DynamicValues
 
 		private StackValue secondary;
 
+		public PairValue(StackValue secondary, StackValue primary)
+		{
+			this.secondary = secondary;
+			this.primary = primary;
+		}
+
 		public override void SetBoxed(object value)
 		{
 			// Secondary is set first, and primary receives what secondary reads back. Both then
@@ -211,6 +230,12 @@ public partial class DynamicValues
 		private int index;
 
 		private Array array;
+
+		public ArrayElement(Array array, int index)
+		{
+			this.array = array;
+			this.index = index;
+		}
 
 		public override void SetBoxed(object value)
 		{
@@ -270,6 +295,11 @@ public partial class DynamicValues
 	private sealed class LoadCommand : ValueBase
 	{
 		private StackValue inner;
+
+		public LoadCommand(StackValue inner)
+		{
+			this.inner = inner;
+		}
 
 		public override Type ReadValueType()
 		{
@@ -438,6 +468,11 @@ public partial class DynamicValues
 
 		private byte[] data;
 
+		public ByteReader2(byte[] data)
+		{
+			this.data = data;
+		}
+
 		public byte ReadByte()
 		{
 			int num = position;
@@ -480,6 +515,12 @@ public partial class DynamicValues
 		private StackValue inner;
 
 		private Enum enumValue;
+
+		public EnumValue(Enum value)
+		{
+			enumValue = value;
+			inner = CreateFromEnum(value);
+		}
 
 		public override ulong ReadUInt64()
 		{
@@ -616,10 +657,22 @@ public partial class DynamicValues
 	private sealed partial class LoadedValue : AssignableValue
 	{
 		private StackValue target;
+
+		public LoadedValue(StackValue target)
+		{
+			this.target = target;
+		}
 	}
 
 	private sealed partial class ByteValue : StackValue
 	{
+		private byte byteValue;
+
+		public ByteValue(byte value)
+		{
+			byteValue = value;
+		}
+
 		public override StackValue Copy()
 		{
 			return new ByteValue(byteValue);

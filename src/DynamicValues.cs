@@ -44,6 +44,11 @@ public partial class DynamicValues
     {
         private long value;
 
+        public LongValue(long value)
+        {
+            this.value = value;
+        }
+
         public override StackValue Copy()
         {
             LongValue copy = new LongValue(value);
@@ -196,7 +201,7 @@ public partial class DynamicValues
         }
 
         /// <summary>
-        /// On 32-bit platforms only the low 32 bits are kept, and ToNativeInt below does the same.
+        /// On 32-bit platforms only the low 32 bits are kept, and ToIntPtr below does the same.
         /// </summary>
         public override nuint ReadUIntPtr()
         {
@@ -248,7 +253,7 @@ public partial class DynamicValues
             return new LongValue(num % num2);
         }
 
-        public override nint ToNativeInt()
+        public override nint ToIntPtr()
         {
             if (IntPtr.Size != 4)
             {
@@ -318,6 +323,11 @@ public partial class DynamicValues
     private sealed partial class ULongValue : StackValue
     {
         private ulong value;
+
+        public ULongValue(ulong value)
+        {
+            this.value = value;
+        }
 
         public override ulong ReadUInt64()
         {
@@ -395,6 +405,16 @@ public partial class DynamicValues
         public ulong Low;
 
         public ulong High;
+
+        /// <summary>
+        /// Adds value into digit and returns the carry out of it, 0 or 1.
+        /// </summary>
+        private static uint BA948000(ref uint digit, uint value)
+        {
+            ulong sum = (ulong)digit + value;
+            digit = (uint)sum;
+            return (uint)(sum >> 32);
+        }
 
         /// <summary>
         /// This is a 128-bit two's-complement negation. The lower word (High) is negated, and the
