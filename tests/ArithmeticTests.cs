@@ -82,8 +82,9 @@ public partial class DynamicValues
             StackValue fits = LongValue.Multiply(new LongValue(0xFFFFFFFFL), Unsigned(new LongValue(0xFFFFFFFFL)));
             Assert.Equal(0xFFFFFFFE00000001UL, fits.ReadUInt64());
             Assert.Equal(0, fits.GetRawInt());
-            StackValue carried = LongValue.Multiply(new LongValue(-1), Unsigned(new LongValue(-1)));
-            Assert.Equal(1L, carried.ReadInt64());
+            // The upper word's only bit here comes from a carry out of digit 1.
+            StackValue carried = LongValue.Multiply(new LongValue(0x1FFFFFFFFL), Unsigned(new LongValue(0xFFFFFFFFL)));
+            Assert.Equal(0xFFFFFFFD00000001UL, carried.ReadUInt64());
             Assert.Equal(1, carried.GetRawInt());
         }
     }
