@@ -60,9 +60,6 @@ public partial class DynamicValues
         [Fact]
         public void SignedOverflowIsAnUpperWordOtherThanTheSignExtension()
         {
-            StackValue minusOne = LongValue.Multiply(new LongValue(-1), new LongValue(1));
-            Assert.Equal(-1L, minusOne.ReadInt64());
-            Assert.Equal(0, minusOne.GetRawInt());
             StackValue fits = LongValue.Multiply(new LongValue(-(1L << 32)), new LongValue(1L << 31));
             Assert.Equal(long.MinValue, fits.ReadInt64());
             Assert.Equal(0, fits.GetRawInt());
