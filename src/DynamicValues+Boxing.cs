@@ -270,6 +270,12 @@ public partial class DynamicValues
 				value = Convert.ToUInt64(value);
 				break;
 			}
+			// An enum's type code is its underlying type's, so the converted number is turned back
+			// into the enum.
+			if (ReadValueType().IsEnum)
+			{
+				value = Enum.ToObject(ReadValueType(), value);
+			}
 			// Converting first hands SetValue the array's exact element type. A boxed int can then
 			// go into a byte[], and 300 throws OverflowException there. Other element types pass
 			// through unchanged.

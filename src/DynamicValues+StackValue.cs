@@ -55,7 +55,19 @@ public partial class DynamicValues
         /// </summary>
         public virtual long ReadInt64()
         {
-            return Convert.ToInt64(ReadBoxed());
+            // Convert throws on a ulong above long.MaxValue and on native ints, so those keep
+            // their bits as they are.
+            object boxed = ReadBoxed();
+            switch (boxed)
+            {
+            case ulong unsignedValue:
+                return (long)unsignedValue;
+            case nuint nativeUnsigned:
+                return (long)nativeUnsigned;
+            case nint nativeSigned:
+                return nativeSigned;
+            }
+            return Convert.ToInt64(boxed);
         }
 
         public virtual bool ReadBoolean()

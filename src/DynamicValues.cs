@@ -77,7 +77,7 @@ public partial class DynamicValues
 
         public static StackValue And(StackValue left, StackValue right)
         {
-            return new LongValue((long)(~left.ReadUInt64() & ~right.ReadUInt64()));
+            return new LongValue((long)(left.ReadUInt64() & right.ReadUInt64()));
         }
 
         public override Type ReadValueType()
@@ -174,7 +174,7 @@ public partial class DynamicValues
 
         public static StackValue Or(StackValue left, StackValue right)
         {
-            return new LongValue((long)(~left.ReadUInt64() | ~right.ReadUInt64()));
+            return new LongValue((long)(left.ReadUInt64() | right.ReadUInt64()));
         }
 
         public override void SetBoxed(object boxed)

@@ -20,8 +20,8 @@ public partial class DynamicValues
             Assert.Equal(-1L, LongValue.Remainder(new LongValue(-7), new LongValue(2)).ReadInt64());
             Assert.Equal(2L, LongValue.ShiftLeft(new LongValue(1), new LongValue(65)).ReadInt64());
             Assert.Equal(-4L, LongValue.ShiftRight(new LongValue(-8), new IntValue(1)).ReadInt64());
-            Assert.Equal(-8L, LongValue.And(new LongValue(6), new LongValue(3)).ReadInt64());
-            Assert.Equal(-3L, LongValue.Or(new LongValue(6), new LongValue(3)).ReadInt64());
+            Assert.Equal(2L, LongValue.And(new LongValue(6), new LongValue(3)).ReadInt64());
+            Assert.Equal(7L, LongValue.Or(new LongValue(6), new LongValue(3)).ReadInt64());
             StackValue less = LongValue.CompareTo(new LongValue(-1), new LongValue(1));
             Assert.IsType<IntValue>(less);
             Assert.Equal(32, less.ReadInt32());

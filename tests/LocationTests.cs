@@ -11,6 +11,11 @@ public partial class DynamicValues
             public int X;
         }
 
+        private enum Shade : byte
+        {
+            Dark = 1
+        }
+
         private static readonly FieldInfo PointX = typeof(Point).GetField(nameof(Point.X));
 
         [Fact]
@@ -28,6 +33,12 @@ public partial class DynamicValues
             string[] strings = new string[1];
             new ArrayElement(strings, 0).SetBoxed("x");
             Assert.Equal("x", strings[0]);
+            Shade[] shades = new Shade[1];
+            new ArrayElement(shades, 0).SetBoxed(Shade.Dark);
+            Assert.Equal(Shade.Dark, shades[0]);
+            Assert.Equal(ulong.MaxValue, new ArrayElement(new ulong[] { ulong.MaxValue }, 0).ReadUInt64());
+            Assert.Equal(-1L, new ArrayElement(new nuint[] { nuint.MaxValue }, 0).ReadInt64());
+            Assert.Equal(-1L, new ArrayElement(new nint[] { -1 }, 0).ReadInt64());
         }
 
         [Fact]
