@@ -409,7 +409,7 @@ public partial class DynamicValues
         /// <summary>
         /// Adds value into digit and returns the carry out of it, 0 or 1.
         /// </summary>
-        private static uint BA948000(ref uint digit, uint value)
+        private static uint AddWithCarry(ref uint digit, uint value)
         {
             ulong sum = (ulong)digit + value;
             digit = (uint)sum;
@@ -453,12 +453,12 @@ public partial class DynamicValues
                 {
                     ulong product = (ulong)leftDigits[i] * rightDigits[j];
                     int index = i + j;
-                    uint carry = BA948000(ref digits[index++], (uint)product);
-                    carry = BA948000(ref digits[index++], (uint)(product >> 32) + carry);
+                    uint carry = AddWithCarry(ref digits[index++], (uint)product);
+                    carry = AddWithCarry(ref digits[index++], (uint)(product >> 32) + carry);
                     // A 64x64 product fits in 128 bits, so carries never need to go past digit 3.
                     while (index < 4 && carry != 0)
                     {
-                        carry = BA948000(ref digits[index++], carry);
+                        carry = AddWithCarry(ref digits[index++], carry);
                     }
                 }
             }
