@@ -107,8 +107,7 @@ public partial class DynamicValues
 			{
 				return new IntValue((int)value.ToUInt32());
 			}
-			ulong wide = value.ToUInt64();
-			return new LongValue((long)wide);
+			return new LongValue((long)value.ToUInt64());
 		}
 
 		public override nint ToIntPtr()
@@ -169,13 +168,12 @@ public partial class DynamicValues
 			{
 				return 1;
 			}
-			int num = sortKey.CompareTo(other.GetSortKey());
-			if (num != 0)
+			int byKey = sortKey.CompareTo(other.GetSortKey());
+			if (byKey != 0)
 			{
-				return num;
+				return byKey;
 			}
-			int value = other.GetCount();
-			return value.CompareTo(count);
+			return other.GetCount().CompareTo(count);
 		}
 
 		public List<ExceptionClauseTable> GetEntries()
@@ -481,9 +479,7 @@ public partial class DynamicValues
 
 		public byte ReadByte()
 		{
-			int num = position;
-			position = num + 1;
-			return data[num];
+			return data[position++];
 		}
 
 		/// <summary>

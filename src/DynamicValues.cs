@@ -207,7 +207,7 @@ public partial class DynamicValues
         {
             if (UIntPtr.Size == 4)
             {
-                return new UIntPtr((ulong)(uint)value);
+                return new UIntPtr((uint)value);
             }
 
             return new UIntPtr((ulong)value);
@@ -234,9 +234,9 @@ public partial class DynamicValues
         /// </summary>
         public static StackValue ShiftLeft(StackValue left, StackValue right)
         {
-            long num = left.ReadInt64();
-            int num2 = right.ReadInt32();
-            return new LongValue(num << (num2 & 0x3F));
+            long signedValue = left.ReadInt64();
+            int shift = right.ReadInt32();
+            return new LongValue(signedValue << (shift & 0x3F));
         }
 
         public static StackValue Remainder(StackValue left, StackValue right)
@@ -248,9 +248,9 @@ public partial class DynamicValues
                 return new LongValue((long)(dividend % divisor));
             }
 
-            long num = left.ReadInt64();
-            long num2 = right.ReadInt64();
-            return new LongValue(num % num2);
+            long signedDividend = left.ReadInt64();
+            long signedDivisor = right.ReadInt64();
+            return new LongValue(signedDividend % signedDivisor);
         }
 
         public override nint ToIntPtr()
@@ -260,8 +260,7 @@ public partial class DynamicValues
                 return new IntPtr(value);
             }
 
-            long num2 = (int)value;
-            return new IntPtr(num2);
+            return new IntPtr((int)value);
         }
 
         /// <summary>
